@@ -32,6 +32,13 @@ namespace Unity.Linker.Tests
             Assert.Equal(0, Program.Main(args));
         }
 
+        public static readonly string Dependencies = Path.Combine(Path.GetTempPath(), "linker-tests", "dependencies.txt");
+
+        /// <summary>
+        /// The default link, with the diagnostics that change nothing in the output.
+        /// </summary>
+        public static LinkRun Default => With("--link-xml-for-troubleshooting", "--dump-il", "--dump-dependencies=" + Dependencies);
+
         public static LinkRun With(params string[] options)
         {
             var key = string.Join(" ", options);

@@ -12,7 +12,7 @@ namespace Unity.Linker.Tests
         [Fact]
         public void KeepsWhatTheRootReachesAndRemovesTheRest()
         {
-            var run = LinkRun.With();
+            var run = LinkRun.Default;
 
             Assert.Contains("Run()", run.Members("Library", "Library.Used"));
             Assert.DoesNotContain("NeverCalled()", run.Members("Library", "Library.Used"));
