@@ -144,7 +144,7 @@ namespace Unity.Linker
             {
                 var result = ILDumper.Run(new NPath(assembly), profile);
                 if (result.ExitCode != 0)
-                    Console.Error.WriteLine($"Disassembling {assembly} failed:\n{result.StdErr}");
+                    Console.Error.WriteLine($"Disassembling {assembly} failed:\n{result.StdErr}{result.StdOut}");
             }
         }
 

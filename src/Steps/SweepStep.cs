@@ -2,7 +2,6 @@ using System.IO;
 using System.Linq;
 using Mono.Cecil;
 using Mono.Collections.Generic;
-using Unity.IL2CPP.Common;
 
 namespace Unity.Linker.Steps
 {
@@ -114,10 +113,10 @@ namespace Unity.Linker.Steps
             foreach (var member in members.ToArray())
             {
                 var removed = !Annotations.IsMarked(member);
-                if (removed)
-                    members.Remove(member);
                 if (removed || SweepCustomAttributes(member))
                     changes.Add(new SweepStats.ModifiedMember { CecilFullName = member.FullName, Removed = removed });
+                if (removed)
+                    members.Remove(member);
             }
         }
 
