@@ -114,16 +114,21 @@ namespace Unity.Linker
         /// <summary>
         /// The definition of a reference, or null when it cannot be resolved.
         /// </summary>
-        public TypeDefinition Resolve(TypeReference type)
+        public static IMemberDefinition Resolve(MemberReference member)
         {
             try
             {
-                return type?.Resolve();
+                return member?.Resolve();
             }
             catch (AssemblyResolutionException)
             {
                 return null;
             }
+        }
+
+        public TypeDefinition Resolve(TypeReference type)
+        {
+            return (TypeDefinition)Resolve((MemberReference)type);
         }
     }
 }

@@ -100,6 +100,8 @@ namespace Unity.Linker.Steps
 
         void Enqueue(IMemberDefinition item)
         {
+            if (item == null)
+                return;
             var scope = Context.Tracer.CurrentScope;
             if (scope != null)
                 Context.Tracer.AddDirectDependency(scope, item);
@@ -125,9 +127,7 @@ namespace Unity.Linker.Steps
                     return;
             }
 
-            var definition = ResolveTypeDefinition(type);
-            if (definition != null)
-                Enqueue(definition);
+            Enqueue(ResolveTypeDefinition(type));
         }
 
         public void MarkMethod(MethodReference method)
@@ -139,9 +139,7 @@ namespace Unity.Linker.Steps
                 method = instance.ElementMethod;
             }
             MarkType(method.DeclaringType);
-            var definition = Resolve(method);
-            if (definition != null)
-                Enqueue(definition);
+            Enqueue(UnityLinkContext.Resolve(method));
         }
 
         public void MarkMethods(TypeDefinition type)
@@ -153,9 +151,7 @@ namespace Unity.Linker.Steps
         public void MarkField(FieldReference field)
         {
             MarkType(field.DeclaringType);
-            var definition = Resolve(field);
-            if (definition != null)
-                Enqueue(definition);
+            Enqueue(UnityLinkContext.Resolve(field));
         }
 
         public void MarkProperty(PropertyDefinition property)
@@ -201,7 +197,7 @@ namespace Unity.Linker.Steps
 
             foreach (var method in type.Methods.Where(m => m.IsVirtual && !Annotations.IsMarked(m)))
             {
-                if (method.Overrides.Any(o => Annotations.IsMarked(Resolve(o))) ||
+                if (method.Overrides.Any(o => Annotations.IsMarked(UnityLinkContext.Resolve(o))) ||
                     markedVirtuals.Any(m => m.Name == method.Name && m.Parameters.Count == method.Parameters.Count))
                     MarkMethod(method);
             }
@@ -210,30 +206,6 @@ namespace Unity.Linker.Steps
         public TypeDefinition ResolveTypeDefinition(TypeReference type)
         {
             return Context.Resolve(type);
-        }
-
-        static MethodDefinition Resolve(MethodReference method)
-        {
-            try
-            {
-                return method.Resolve();
-            }
-            catch (AssemblyResolutionException)
-            {
-                return null;
-            }
-        }
-
-        static FieldDefinition Resolve(FieldReference field)
-        {
-            try
-            {
-                return field.Resolve();
-            }
-            catch (AssemblyResolutionException)
-            {
-                return null;
-            }
         }
 
         void Process(IMemberDefinition item)
