@@ -51,7 +51,7 @@ namespace Unity.Linker.Steps
                     MarkCustomAttributes(module);
             }
 
-            foreach (var type in Context.RootAssemblies.SelectMany(a => a.Modules).SelectMany(m => m.GetTypes()))
+            foreach (var type in Context.RootAssemblies.SelectMany(a => a.Modules).SelectMany(m => m.GetTypes()).Concat(RuntimeDescriptorTypes()))
             {
                 MarkType(type);
                 MarkMethods(type);
@@ -64,14 +64,6 @@ namespace Unity.Linker.Steps
                     Annotations.Mark(@event);
                     MarkCustomAttributes(@event);
                 }
-            }
-
-            foreach (var type in RuntimeDescriptorTypes())
-            {
-                MarkType(type);
-                MarkMethods(type);
-                foreach (var field in type.Fields)
-                    MarkField(field);
             }
 
             foreach (var type in Annotations.EngineStripping?.TypesInScenes() ?? Enumerable.Empty<TypeDefinition>())
