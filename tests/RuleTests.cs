@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -57,6 +59,21 @@ namespace Unity.Linker.Tests
         {
             Assert.Contains(".ctor()", Dots.Members("Library", "Unity.Entities.MovementSystem"));
             Assert.DoesNotContain(".ctor()", LinkRun.Default.Members("Library", "Unity.Entities.MovementSystem"));
+
+            // Without the engine's assembly the base of Game's behaviours cannot be resolved.
+            var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "linker-tests", "no-engine")).FullName;
+            foreach (var name in new[] { "Game.dll", "Library.dll" })
+                File.Copy(Path.Combine(LinkRun.Bin, name), Path.Combine(dir, name), true);
+            var current = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = dir; // assemblies are looked for in the current directory too
+            try
+            {
+                Assert.Equal(0, Program.Main(new[] { "--root-assembly=Game.dll", "--out=out", "--runtime=dots" }));
+            }
+            finally
+            {
+                Environment.CurrentDirectory = current;
+            }
         }
 
         [Fact]

@@ -36,17 +36,15 @@ namespace Unity.Linker.Steps.Marking
 
         /// <summary>
         /// Walks the base chain by resolving each base; a type without a base returns false, so
-        /// System.Object ends the walk.
+        /// System.Object ends the walk, and so does a base that cannot be resolved.
         /// </summary>
         internal static bool IsOrDerivesFromComponentSystemBase(TypeDefinition type)
         {
-            if (type.BaseType == null)
+            if (type?.BaseType == null)
                 return false;
             if (IsComponentSystemBase(type))
                 return true;
-            // Resolve can return null for an unresolvable base, which would throw on the next
-            // call.
-            return IsOrDerivesFromComponentSystemBase(type.BaseType.Resolve());
+            return IsOrDerivesFromComponentSystemBase((TypeDefinition)UnityLinkContext.Resolve(type.BaseType));
         }
 
         internal static bool IsComponentSystemBase(TypeDefinition type)
