@@ -47,11 +47,11 @@ namespace Unity.Linker.Steps.Marking
 
         public override void DoAdditionalTypeProcessing(TypeDefinition type)
         {
-            EngineModule[] moduleRefsFromIL2In;
+            EngineModule[] moduleListFromSceneData;
 
-            if (Context.Annotations.EngineStripping.IsTypeInScene(type, out moduleRefsFromIL2In))
+            if (Context.Annotations.EngineStripping.IsTypeInScene(type, out moduleListFromSceneData))
             {
-                ProcessTypeUsage(type, moduleRefsFromIL2In);
+                ProcessTypeUsage(type, moduleListFromSceneData);
             }
         }
 
@@ -81,9 +81,9 @@ namespace Unity.Linker.Steps.Marking
                             // when the method body never names it, so its module must be kept.
                             foreach (TypeReference arg in genericMethod.GenericArguments)
                             {
-                                var i = arg.Resolve();
-                                if (i != null)
-                                    ProcessTypeUsage(i);
+                                var argumentType = arg.Resolve();
+                                if (argumentType != null)
+                                    ProcessTypeUsage(argumentType);
                             }
                         }
                         break;
