@@ -78,8 +78,7 @@ namespace Unity.Linker.Diagnostic
 				{
 					// Falls back to whatever Which finds on the search path. That result is
 					// returned without the FileExists check used below.
-					var whichMonoDis = Which.Run("monodis");
-					return whichMonoDis;
+					return Which.Run("monodis");
 				}
 			}
 

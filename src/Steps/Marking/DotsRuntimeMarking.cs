@@ -49,8 +49,8 @@ namespace Unity.Linker.Steps.Marking
 
         internal static bool IsComponentSystemBase(TypeDefinition type)
         {
-            return type.Namespace == ("Unity.Entities")
-                && (type.Name == ("ComponentSystem") || type.Name == ("ComponentSystemBase"));
+            return type.Namespace == "Unity.Entities"
+                && (type.Name == "ComponentSystem" || type.Name == "ComponentSystemBase");
         }
     }
 }
